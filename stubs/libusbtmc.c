@@ -40,16 +40,28 @@ void usbtmc_get_version(char *version, unsigned int length)
         version[length - 1] = '\0';
 }
 
+/* The next name in the space-separated list at *names and its length, or NULL at the list's end. */
+static const char *next_name(const char **names, size_t *length)
+{
+    if (*names == NULL || *(*names += strspn(*names, " ")) == '\0')
+        return NULL;
+    const char *name = *names;
+    *length = strcspn(name, " ");
+    *names += *length;
+    return name;
+}
+
 int usbtmc_find_devices(char *devices, unsigned int size)
 {
     const char *names = getenv("USBTMC_DEVICES");
-    unsigned int n = 0;
-    for (; names != NULL && *names != '\0' && n + 1 < size; names++)
+    const char *name;
+    size_t length, n = 0;
+    while ((name = next_name(&names, &length)) != NULL && n + 1 + length < size)
     {
-        if (*names != ' ')
-            devices[n++] = *names;
-        else if (n > 0 && names[1] != ' ' && names[1] != '\0')
+        if (n > 0)
             devices[n++] = '\n';
+        memcpy(devices + n, name, length);
+        n += length;
     }
     if (size > 0)
         devices[n] = '\0';
@@ -59,20 +71,21 @@ int usbtmc_find_devices(char *devices, unsigned int size)
 static int listed(const char *descriptor)
 {
     const char *names = getenv("USBTMC_DEVICES");
-    size_t length = strlen(descriptor);
-    while (names != NULL && *(names += strspn(names, " ")) != '\0')
+    const char *name;
+    size_t length;
+    while ((name = next_name(&names, &length)) != NULL)
     {
-        size_t token = strcspn(names, " ");
-        if (token == length && strncmp(names, descriptor, length) == 0)
+        if (length == strlen(descriptor) && strncmp(name, descriptor, length) == 0)
             return 1;
-        names += token;
     }
     return 0;
 }
 
 int usbtmc_open(const char *descriptor, unsigned int *handle)
 {
-    for (unsigned int i = 0; listed(descriptor) && i < MAX_HANDLES; i++)
+    if (!listed(descriptor))
+        return LIBUSB_DEVICE_NOT_PRESENT;
+    for (unsigned int i = 0; i < MAX_HANDLES; i++)
     {
         if (!queues[i].open)
         {
