@@ -40,7 +40,7 @@ namespace Calrerel.LibUSBTMC
         private static extern int usbtmc_open(StringBuilder instrDescriptor, ref uint handle);
 
         [DllImport(LIB_USBTMC_DLL, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int usbtmc_write(ref uint handle, StringBuilder command, uint commmandLength,
+        private static extern int usbtmc_write(ref uint handle, StringBuilder command, uint commandLength,
             uint timeoutMs);
 
         [DllImport(LIB_USBTMC_DLL, CallingConvention = CallingConvention.Cdecl)]
