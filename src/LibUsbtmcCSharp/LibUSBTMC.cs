@@ -232,8 +232,8 @@ namespace Calrerel.LibUSBTMC
             {
                 throw new InvalidOperationException("libusbtmc ReadArbitratyBlockFloat() error: Invalid arbitrary blockRead data does not start with #");
             }
-            uint amountOfNrOfBlockInt = uint.Parse(Encoding.UTF8.GetString(temp, 1, 1));
-            temp = Read(amountOfNrOfBlockInt);
+            uint nrOfLengthBytes = uint.Parse(Encoding.UTF8.GetString(temp, 1, 1));
+            temp = Read(nrOfLengthBytes);
             uint amountOfDataInput = Convert.ToUInt32(Encoding.UTF8.GetString(temp, 0, temp.Count()));
             
             //read the data and return the data bytes
