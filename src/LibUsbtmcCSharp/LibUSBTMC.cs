@@ -218,7 +218,7 @@ namespace Calrerel.LibUSBTMC
         }
 
         /// <summary>
-        /// Perform an arbitrary block program data read - IEEE 488.1 - section 8.7.9
+        /// Perform an arbitrary block program data read - IEEE 488.2 - section 8.7.9
         /// Read first 2 bytes that shall contain "#N"
         /// Read nr of length bytes: Number of length bytes = N
         /// Read all the data bytes + "\n"
